@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System;
@@ -108,6 +109,24 @@ namespace EvnoRia.Tests
             Assert.Equal(0, Main("--input a.pdf b.pdf --pdfa PdfA2" + Sign));
             Assert.Contains("pdfaid:part='2'", File.ReadAllText(Output, Encoding.GetEncoding("ISO-8859-1")));
             Assert.Contains("Signature is Valid", Run("pdfsig", Output));
+        }
+
+        [Fact]
+        public void PassesOverNewerGhostscriptWithoutDll()
+        {
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            {
+                hklm.CreateSubKey(@"SOFTWARE\GPL Ghostscript\99.0").Close();
+                try
+                {
+                    Main("--input b.pdf --pdfa PdfA1" + Sign);
+                }
+                finally
+                {
+                    hklm.DeleteSubKey(@"SOFTWARE\GPL Ghostscript\99.0");
+                }
+                Assert.Contains("pdfaid:part='1'", File.ReadAllText(Output, Encoding.GetEncoding("ISO-8859-1")));
+            }
         }
 
         [Fact]
