@@ -55,9 +55,9 @@ namespace EvnoRia
                     foreach (var item in subNames)
                     {
                         double ver;
-                        // Subkey names that do not parse as a number are skipped, and parsing
-                        // follows the current culture.
-                        bool validVersion = Double.TryParse(item, out ver);
+                        // Subkey names that do not parse as a number are skipped; parsing is
+                        // culture-invariant, so the dot is always the decimal point.
+                        bool validVersion = Double.TryParse(item, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out ver);
                         if (validVersion)
                         {
                             // A higher version with no GS_DLL value leaves the previous best in
@@ -165,6 +165,7 @@ namespace EvnoRia
             p.BeginErrorReadLine();
             p.WaitForExit();
             result = p.ExitCode;
+            p.Dispose();
             return result;
         }
 
@@ -284,19 +285,19 @@ namespace EvnoRia
         /// <returns>ERROR code that indicates the termination status of this process</returns>
         static public int Main(string[] args)
         {
-            // Parse failures never call Process, so ApplicationExitCode keeps its initial 0.
+            // Parse failures never call Process; apart from --help and --version they end with ERR_.
             try
             {
                 CommandLine.Parser.Default.ParseArguments<Options>(args)
-                    .WithParsed<Options>(o => Process(o));
+                    .WithParsed<Options>(o => Process(o))
+                    .WithNotParsed(errors => { if (!errors.IsHelp() && !errors.IsVersion()) ApplicationExitCode = ERR_; });
                 return ApplicationExitCode;
             }
             catch (Exception ex)
             {
-                // Only the message is written, and the exit code is whatever was set before the
-                // throw, which is 0 if nothing set it.
+                // Only the message is written; a throw that set no code of its own ends with ERR_.
                 Console.Write(ex.Message);
-                return ApplicationExitCode;
+                return ApplicationExitCode == 0 ? ERR_ : ApplicationExitCode;
             }
         }
 
@@ -366,9 +367,8 @@ namespace EvnoRia
             {
                 if (options.color.Contains("#"))
                 {
-                    // The pattern is not anchored, so any string that contains a # and six hex
-                    // digits anywhere passes.
-                    if (!Regex.Match(options.color, "#[a-fA-F0-9]{6}").Success)
+                    // The whole text must be a # and six hex digits.
+                    if (!Regex.Match(options.color, "^#[a-fA-F0-9]{6}$").Success)
                     {
                         ApplicationExitCode = ERR_INVALID_COLOR_SPECIFIED;
                         throw new Exception(ERR_INVALID_COLOR_SPECIFIED_TEXT);

@@ -3,6 +3,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -75,6 +76,7 @@ namespace EvnoRia.Tests
         [InlineData(201, "--input a.pdf bad.pdf --output out.pdf")]
         [InlineData(204, "--input a.pdf --output out.pdf --certfile missing.pfx")]
         [InlineData(207, "--input a.pdf --output out.pdf")]
+        [InlineData(255, "--input a.pdf --output out.pdf --certfile signer.pfx --certpassword wrong")]
         public void EndsWithTheErrorCodeAndNoOutput(int code, string commandLine)
         {
             Assert.Equal(code, Main(commandLine));
@@ -109,6 +111,21 @@ namespace EvnoRia.Tests
             Assert.Equal(0, Main("--input a.pdf b.pdf --pdfa PdfA2" + Sign));
             Assert.Contains("pdfaid:part='2'", File.ReadAllText(Output, Encoding.GetEncoding("ISO-8859-1")));
             Assert.Contains("Signature is Valid", Run("pdfsig", Output));
+        }
+
+        [Fact]
+        public void FindsGhostscriptWhereTheCommaIsTheDecimalPoint()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                Assert.Equal(0, Main("--input b.pdf --pdfa PdfA1" + Sign));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
