@@ -149,7 +149,7 @@ namespace EvnoRia
             var start = new System.Diagnostics.ProcessStartInfo()
             {
                 FileName = this.GetGhostScriptExecutableFile(),
-                Arguments = this.CreateTestArgs_4(),
+                Arguments = this.CreateArgs(),
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -208,7 +208,7 @@ namespace EvnoRia
         /// Builds one argument string; paths are wrapped in quotes so spaces survive, but a path
         /// that itself holds a quote would break the command line.
         /// </summary>
-        private string CreateTestArgs_4()
+        private string CreateArgs()
         {
             string[] flags = {"-sDEVICE=pdfwrite",
                 "-dBATCH",  //just doing conversion, so close after
