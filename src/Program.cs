@@ -279,25 +279,25 @@ namespace EvnoRia
         /// </summary>
         internal const byte ERR_INVALID_CUSTOM_TEXT_ORIENTATION = 214;
         internal const string ERR_INVALID_CUSTOM_TEXT_ORIENTATION_TEXT = "The specified custom text orientation is invalid.";
-        internal const int ERR_ = 255;
-        internal const string ERR_TEXT = "General error";
+        internal const int ERR_GENERAL = 255;
+        internal const string ERR_GENERAL_TEXT = "General error";
 
         /// <returns>ERROR code that indicates the termination status of this process</returns>
         static public int Main(string[] args)
         {
-            // Parse failures never call Process; apart from --help and --version they end with ERR_.
+            // Parse failures never call Process; apart from --help and --version they end with ERR_GENERAL.
             try
             {
                 CommandLine.Parser.Default.ParseArguments<Options>(args)
                     .WithParsed<Options>(o => Process(o))
-                    .WithNotParsed(errors => { if (!errors.IsHelp() && !errors.IsVersion()) ApplicationExitCode = ERR_; });
+                    .WithNotParsed(errors => { if (!errors.IsHelp() && !errors.IsVersion()) ApplicationExitCode = ERR_GENERAL; });
                 return ApplicationExitCode;
             }
             catch (Exception ex)
             {
-                // Only the message is written; a throw that set no code of its own ends with ERR_.
+                // Only the message is written; a throw that set no code of its own ends with ERR_GENERAL.
                 Console.Write(ex.Message);
-                return ApplicationExitCode == 0 ? ERR_ : ApplicationExitCode;
+                return ApplicationExitCode == 0 ? ERR_GENERAL : ApplicationExitCode;
             }
         }
 
