@@ -156,8 +156,8 @@ namespace EvnoRia
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
             };
             System.Diagnostics.Process p = new System.Diagnostics.Process() { StartInfo = start };
-            p.OutputDataReceived += new System.Diagnostics.DataReceivedEventHandler(this.Process_OutputDataReceived);
-            p.ErrorDataReceived += new System.Diagnostics.DataReceivedEventHandler(this.Process_ErrorDataReceived);
+            p.OutputDataReceived += this.Process_OutputDataReceived;
+            p.ErrorDataReceived += this.Process_ErrorDataReceived;
             p.Start();
             // Both streams are drained asynchronously so the child cannot block on a full pipe
             // buffer while this thread waits.
