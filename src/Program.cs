@@ -308,8 +308,7 @@ namespace EvnoRia
             String collectedMetaDataFile = null;
             // CheckArgs either throws or returns ApplicationExitCode, which is 0 at this point, so
             // the branch below runs whenever no exception was thrown.
-            int ret = CheckArgs(o),
-                result = ret;
+            int result = CheckArgs(o);
             if (result == 0)
             {
                 collectedMetaDataFile = Process(new RunConfig { Options = o, Strategy = PdfaStrategy.GetStrategy(o) });
